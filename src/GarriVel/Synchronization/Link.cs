@@ -1,0 +1,6 @@
+/*
+ * Immutable pair of a link target and its relation name.
+ */
+namespace EPiServer.GarriVel.Synchronization;
+
+internal record Link(string Href, string Rel);

@@ -1,0 +1,12 @@
+/*
+ * A principal is a sync admin only when it holds the usersync admin claim with the value "true".
+ */
+using System.Security.Claims;
+
+namespace EPiServer.GarriVel.Synchronization;
+
+internal static class UserSyncClaimsPrincipalExtensions
+{
+    public static bool IsUserSyncAdmin(this ClaimsPrincipal principal)
+        => principal.HasClaim("epi:usersync_admin", bool.TrueString.ToLowerInvariant());
+}
