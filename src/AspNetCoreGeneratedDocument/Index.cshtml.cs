@@ -6,6 +6,7 @@
  * and supplies the model; the page only writes values.
  */
 #pragma warning disable 1591
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.UI_Views_UserSynchronization_Index), @"mvc.1.0.view", @"/UI/Views/UserSynchronization/Index.cshtml")]
 
 namespace AspNetCoreGeneratedDocument
 {

@@ -210,6 +210,7 @@ public static class GarriVelServiceCollectionExtensions
             new GarriVelSecurityEntityProvider(inner, s.GetRequiredService<SynchronizingRolesSecurityEntityProvider>()));
 
         // Register user-sync services
+        services.TryAddSingleton(TimeProvider.System);
         services.AddSingleton<UserGroupsReader>();
         services.AddScoped<IUserManagementApiClient, UserManagementApiClient>();
         services.AddScoped<UserSyncService>();

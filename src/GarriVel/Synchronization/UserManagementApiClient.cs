@@ -38,7 +38,7 @@ internal sealed class UserManagementApiClient(
     IOptions<GarriVelOptions> options) : IUserManagementApiClient
 {
     private static readonly JwtSecurityTokenHandler JwtHandler = new();
-    private const string SuperAdminRoleName = "Super Admin";
+    internal const string SuperAdminRoleName = "Super Admin";
     private const string UsersEndpoint = "api/users";
     private const string OrganizationIdParam = "organizationId";
     private const string SizeParam = "size";

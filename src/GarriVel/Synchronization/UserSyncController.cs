@@ -13,6 +13,7 @@ using EPiServer.Internal;
 using EPiServer.Security;
 using EPiServer.Shell.Security;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
