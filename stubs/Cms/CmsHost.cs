@@ -82,12 +82,13 @@ namespace EPiServer.DependencyInjection
 namespace EPiServer.Shell.Navigation.Internal
 {
     /// <summary>The global header's items: those of every [MenuProvider] in the shell modules that the user may see.</summary>
-    public class GlobalHeader(IServiceProvider services, IAuthorizationService authorization, IOptions<GlobalHeaderOptions> options)
+    public class GlobalHeader(IServiceProvider services, IAuthorizationService authorization, IOptions<GlobalHeaderOptions> options, IOptions<ProtectedModuleOptions> modules)
     {
         public bool Show => options.Value.ShowGlobalHeader;
 
         public async Task<IEnumerable<MenuItem>> GetItemsAsync(HttpContext context)
         {
+            ShellModules.UseRootPath(modules.Value);
             var items = new List<MenuItem>();
             foreach (var type in ShellModules.All.Values.Distinct().SelectMany(a => a.GetTypes()).Where(t => t.IsDefined(typeof(MenuProviderAttribute))))
             {
@@ -111,8 +112,7 @@ namespace Microsoft.AspNetCore.Builder
         public static WebApplication UseCmsHost(this WebApplication app)
         {
             var modules = app.Services.GetRequiredService<IOptions<ProtectedModuleOptions>>().Value;
-            var root = "/" + modules.RootPath.TrimStart('~', '/').TrimEnd('/');
-            ShellModules.RootPath = root;
+            var root = ShellModules.UseRootPath(modules);
             foreach (var name in modules.Items)
             {
                 var files = Path.Combine(ShellModules.Directory(name), "ClientResources");

@@ -99,7 +99,9 @@ namespace EPiServer.Shell.Modules.Internal
         private static readonly Dictionary<string, Assembly> Modules = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The protected modules' root as an absolute path, such as "/ui".</summary>
-        public static string RootPath { get; set; } = "/EPiServer";
+        public static string RootPath { get; private set; } = "/EPiServer";
+
+        public static string UseRootPath(ProtectedModuleOptions options) => RootPath = "/" + options.RootPath.TrimStart('~', '/').TrimEnd('/');
 
         public static IReadOnlyDictionary<string, Assembly> All => Modules;
 
