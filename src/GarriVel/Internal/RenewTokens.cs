@@ -76,9 +76,6 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
                 _logger.LogWarning("GarriVel is not configured correctly.");
                 return;
             }
-            // The discovery metadata provides the token endpoint that the refresh grant is posted
-            // to.
-            var oidConfig = await options.ConfigurationManager.GetConfigurationAsync(CancellationToken.None);
             // Scopes are joined with single spaces to form the space-separated scope value used by
             // OAuth.
             var refreshTokenParam = new FormUrlEncodedContent(
@@ -98,6 +95,9 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
 
             try
             {
+                // The discovery metadata provides the token endpoint that the refresh grant is posted
+                // to.
+                var oidConfig = await options.ConfigurationManager.GetConfigurationAsync(CancellationToken.None);
                 using var response = await httpClient.PostAsync(oidConfig.TokenEndpoint, refreshTokenParam);
                 if (response.IsSuccessStatusCode)
                 {
