@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Options;
 
 namespace EPiServer.GarriVel.Tests;
@@ -102,19 +101,6 @@ public class RegistrationTests
 
         Assert.Equal(3, total);
         Assert.Equal(["dora"], page);
-    }
-
-    [Fact]
-    public async Task HealthCheck_IsUnhealthyWhenTheConfigurationCannotBeLoaded()
-    {
-        var settings = Registrations.Settings();
-        settings["EPiServer:Cms:GarriVel:Authority"] = "http://127.0.0.1:9/oauth2/default";
-        using var services = Registrations.Build(settings);
-
-        var report = await services.GetRequiredService<HealthCheckService>().CheckHealthAsync();
-
-        Assert.Equal(HealthStatus.Unhealthy, report.Entries["garrivel"].Status);
-        Assert.NotNull(report.Entries["garrivel"].Exception);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class SiteTests
     [Fact]
     public async Task SignIn_ChallengesWithTheAddOnsParameters_StoresTheUser_AndLetsContentAdminsIn()
     {
-        using var site = new Site();
+        using var site = new Site(new() { ["EPiServer:Cms:GarriVel:IdentityProviderId"] = "idp-7" });
         Assert.Equal(HttpStatusCode.Unauthorized, (await site.Browser.SendAsync(new HttpRequestMessage(HttpMethod.Get, Site.Page)
         {
             Headers = { { "X-Requested-With", "XMLHttpRequest" } }
@@ -30,6 +30,7 @@ public class SiteTests
         Assert.Equal("openid profile email offline_access idx_instancepermissions", query["scope"]);
         Assert.Equal("S256", query["code_challenge_method"]);
         Assert.Equal("carl.content@example.com", query["login_hint"]);
+        Assert.Equal("idp-7", query["idp"]);
         Assert.False(string.IsNullOrEmpty(query["state"]));
 
         var page = await site.GetAsync(authorize.ToString());
