@@ -4,7 +4,8 @@
  * the token endpoint, userinfo and end-session) and the user-management API (api/users and
  * api/usergroups), reading the organisation, instance, client, groups and users from the data
  * file that the setting "DataFile" names, afresh on each request. Codes, refresh tokens and
- * access tokens are kept in memory, so a restart forgets them.
+ * access tokens are kept in memory, so a restart forgets them; a refresh token stays usable after
+ * a refresh, as concurrent requests of one browser may each refresh with it.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -110,7 +111,7 @@ static class IdentityService
                         return Error("invalid_grant", "The authorization code or code verifier is invalid.");
                     break;
                 case "refresh_token":
-                    if (!RefreshTokens.TryRemove(form["refresh_token"].ToString(), out grant))
+                    if (!RefreshTokens.TryGetValue(form["refresh_token"].ToString(), out grant))
                         return Error("invalid_grant", "The refresh token is invalid or expired.");
                     grant = grant with { Nonce = null };
                     break;
