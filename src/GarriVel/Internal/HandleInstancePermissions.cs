@@ -5,7 +5,6 @@
  * from the API that its instance_permissions claim names; an access token without that claim adds
  * nothing. An OnTokenValidated handler set before runs first.
  */
-using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using EPiServer.GarriVel.Synchronization;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
@@ -35,8 +34,7 @@ internal class HandleInstancePermissions(UserGroupsReader userGroupsReader, IOpt
                 return;
             }
 
-            var instancePermissions = new JwtSecurityTokenHandler().ReadJwtToken(accessToken).Claims
-                .FirstOrDefault(claim => claim.Type == GarriVelDefaults.InstancePermissionsClaimType)?.Value;
+            var instancePermissions = UserManagementApiClient.ReadInstancePermissionsClaim(accessToken);
             if (instancePermissions is null)
             {
                 return;
@@ -45,12 +43,7 @@ internal class HandleInstancePermissions(UserGroupsReader userGroupsReader, IOpt
             var permissionsUrl = InstancePermissionsUrl.Parse(instancePermissions);
             var groups = await userGroupsReader.GetGroupsAsync(
                 permissionsUrl.BaseAddress, accessToken, permissionsUrl.UserId, organizationId: null, instanceId: null, includeTeams: true);
-
-            var isSuperAdmin = groups
-                .SelectMany(group => group.InstancePermissions ?? [])
-                .SelectMany(permission => permission.Roles ?? [])
-                .Any(role => string.Equals(role.Name, UserManagementApiClient.SuperAdminRoleName, StringComparison.OrdinalIgnoreCase));
-            if (isSuperAdmin)
+            if (UserManagementApiClient.HoldsSuperAdmin(groups))
             {
                 identity.AddClaim(new Claim(GarriVelDefaults.UserSyncAdminClaimType, GarriVelDefaults.UserSyncAdminClaimValue));
             }

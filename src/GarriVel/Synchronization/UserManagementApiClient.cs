@@ -38,7 +38,7 @@ internal sealed class UserManagementApiClient(
     IOptions<GarriVelOptions> options) : IUserManagementApiClient
 {
     private static readonly JwtSecurityTokenHandler JwtHandler = new();
-    internal const string SuperAdminRoleName = "Super Admin";
+    private const string SuperAdminRoleName = "Super Admin";
     private const string UsersEndpoint = "api/users";
     private const string OrganizationIdParam = "organizationId";
     private const string SizeParam = "size";
@@ -149,11 +149,17 @@ internal sealed class UserManagementApiClient(
             instanceId: null,
             includeTeams: true);
 
-        return groups
+        return HoldsSuperAdmin(groups);
+    }
+
+    /// <summary>
+    /// True when any role the groups grant, on any instance, is Super Admin, ignoring case.
+    /// </summary>
+    internal static bool HoldsSuperAdmin(IEnumerable<UserGroup> groups) =>
+        groups
             .SelectMany(group => group.InstancePermissions ?? [])
             .SelectMany(permission => permission.Roles ?? [])
             .Any(role => string.Equals(role.Name, SuperAdminRoleName, StringComparison.OrdinalIgnoreCase));
-    }
 
     /// <summary>
     /// Finds the organization that owns the configured instance by reading the current user's own
@@ -202,11 +208,19 @@ internal sealed class UserManagementApiClient(
 
     private static string ParseInstancePermissionsUrl(string accessToken)
     {
+        var value = ReadInstancePermissionsClaim(accessToken);
+        return value ?? throw new InvalidOperationException("Access token is missing the 'instance_permissions' claim.");
+    }
+
+    /// <summary>
+    /// The access token's instance_permissions claim, or null when it has none.
+    /// </summary>
+    internal static string? ReadInstancePermissionsClaim(string accessToken)
+    {
         // ReadToken only decodes the compact token here to read a claim; the first
         // instance_permissions claim is used.
         var token = (JwtSecurityToken)JwtHandler.ReadToken(accessToken);
-        var value = token.Claims.FirstOrDefault(c => c.Type == "instance_permissions")?.Value;
-        return value ?? throw new InvalidOperationException("Access token is missing the 'instance_permissions' claim.");
+        return token.Claims.FirstOrDefault(c => c.Type == "instance_permissions")?.Value;
     }
 
     /// <summary>
