@@ -142,6 +142,8 @@ sealed class Site : IDisposable
         return await Browser.SendAsync(request);
     }
 
+    public void StopIdentityService() => _idp.Dispose();
+
     public void Dispose()
     {
         Browser.Dispose();

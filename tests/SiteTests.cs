@@ -42,7 +42,7 @@ public class SiteTests
 
         using var editorSite = new Site();
         var editor = await editorSite.SignInAsync("eddie.editor@example.com");
-        Assert.Equal("/util/errors/error403", editor.RequestMessage!.RequestUri!.AbsolutePath);
+        Assert.Equal(("/util/errors/error403", HttpStatusCode.Forbidden), (editor.RequestMessage!.RequestUri!.AbsolutePath, editor.StatusCode));
     }
 
     [Fact]
@@ -140,13 +140,16 @@ public class SiteTests
     }
 
     [Fact]
-    public async Task Health_IsHealthyWhenTheIdentityServiceAnswersAndUnhealthyWhenItDoesNot()
+    public async Task Health_IsHealthyWhileTheIdentityServiceAnswers_AndUnhealthyOnceItStopsOrAnswersWithAnError()
     {
         using var site = new Site();
         Assert.Equal("Healthy", await site.Browser.GetStringAsync("/health"));
 
-        using var down = new Site(new() { ["EPiServer:Cms:GarriVel:Authority"] = "http://idp.test/oauth2/missing" });
-        Assert.Equal("Unhealthy", await (await down.Browser.GetAsync("/health")).Content.ReadAsStringAsync());
+        site.StopIdentityService();
+        Assert.Equal("Unhealthy", await (await site.Browser.GetAsync("/health")).Content.ReadAsStringAsync());
+
+        using var missing = new Site(new() { ["EPiServer:Cms:GarriVel:Authority"] = "http://idp.test/oauth2/missing" });
+        Assert.Equal("Unhealthy", await (await missing.Browser.GetAsync("/health")).Content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -2,7 +2,7 @@
  * Stand-in for the CMS host (not the CMS itself): the registrations a CMS site gets (AddCmsHost),
  * service interception, the global header, and the host's part of the request pipeline
  * (UseCmsHost): shell-module files and routes, and the small host pages that call what the CMS
- * would (log-out, access-rights search, notification user search).
+ * would (log-out, access denied, access-rights search, notification user search).
  */
 using System.Reflection;
 using EPiServer.Data;
@@ -122,6 +122,7 @@ namespace Microsoft.AspNetCore.Builder
             }
 
             app.MapGet("/util/logout", (UISignInManager signInManager) => signInManager.SignOutAsync());
+            app.MapGet("/util/errors/error403", () => Results.Text("Access denied: you are not allowed to open this page.", statusCode: 403));
             app.MapGet($"{root}/cms/access-rights", async (SecurityEntityProvider provider, string q, string? claimType)
                 => Results.Json(await provider.SearchAsync(q, claimType ?? ""))).RequireAuthorization();
             app.MapGet($"{root}/cms/notification-users", async (IQueryableNotificationUsers users, string q) =>

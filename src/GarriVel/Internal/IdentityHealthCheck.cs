@@ -1,6 +1,7 @@
 /*
- * Reports the identity service healthy when the OpenID Connect configuration of the "oid" scheme
- * can be loaded, and unhealthy, with the exception, when it cannot or the scheme is not configured.
+ * Reports the identity service healthy when it answers a request for the discovery document of the
+ * "oid" scheme, sent afresh on each check through the scheme's back-channel, and unhealthy, with the
+ * exception, when it does not answer with success or the scheme is not configured.
  */
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
@@ -14,12 +15,14 @@ internal class IdentityHealthCheck(IOptionsMonitor<OpenIdConnectOptions> oidOpti
     {
         try
         {
-            await oidOptionsMonitor.Get("oid").ConfigurationManager!.GetConfigurationAsync(cancellationToken);
+            var options = oidOptionsMonitor.Get("oid");
+            using var response = await options.Backchannel.GetAsync(options.MetadataAddress, cancellationToken);
+            response.EnsureSuccessStatusCode();
             return HealthCheckResult.Healthy();
         }
         catch (Exception ex)
         {
-            return HealthCheckResult.Unhealthy("The identity service's configuration could not be loaded.", ex);
+            return HealthCheckResult.Unhealthy("The identity service's discovery document could not be loaded.", ex);
         }
     }
 }
