@@ -4,6 +4,7 @@ using EPiServer.GarriVel.Internal;
 using EPiServer.GarriVel.Synchronization;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -74,6 +75,19 @@ public class RulesTests
         Assert.StartsWith("oid-login=;", context.HttpContext.Response.Headers.SetCookie.ToString());
     }
 
+    [Fact]
+    public async Task RenewTokens_KeepsTheStoredRefreshAndIdTokensWhenTheResponseOmitsThem()
+    {
+        var http = new FakeHttp(_ => new { access_token = "access-2", expires_in = 3600 });
+        using var services = Registrations.Build(site: s => s.AddSingleton<IHttpClientFactory>(http)
+            .Configure<OpenIdConnectOptions>("oid", o => o.Configuration = new() { TokenEndpoint = Site.Authority + "/v1/token" }));
+
+        var context = await ValidateAsync(services, 30, "refresh-1");
+
+        Assert.True(context.ShouldRenew);
+        Assert.Equal(["refresh-1", "access-2", "id-1"], new[] { "refresh_token", "access_token", "id_token" }.Select(context.Properties.GetTokenValue));
+    }
+
     private static async Task<CookieValidatePrincipalContext> ValidateAsync(IServiceProvider services, int? expiresInSeconds, string? refreshToken)
     {
         var properties = new AuthenticationProperties();
@@ -82,6 +96,8 @@ public class RulesTests
             tokens.Add(new AuthenticationToken { Name = "expires_at", Value = DateTimeOffset.UtcNow.AddSeconds(seconds).ToString("o") });
         if (refreshToken is not null)
             tokens.Add(new AuthenticationToken { Name = "refresh_token", Value = refreshToken });
+        tokens.Add(new AuthenticationToken { Name = "access_token", Value = "access-1" });
+        tokens.Add(new AuthenticationToken { Name = "id_token", Value = "id-1" });
         properties.StoreTokens(tokens);
 
         var options = services.GetRequiredService<IOptionsMonitor<CookieAuthenticationOptions>>().Get("oid-cookie");

@@ -2,9 +2,10 @@
  * Hooks into principal validation for the "oid-cookie" scheme to keep tokens stored in the cookie
  * fresh. When the stored expiry falls within a minute, it reads the token endpoint from the "oid"
  * OpenID Connect configuration and posts a refresh_token grant with Basic client credentials. On
- * success it overwrites the stored tokens and marks the cookie for renewal. On an error response
- * or an exception it signs the cookie out and rejects the principal. A missing expiry, refresh
- * token or client setting leaves the principal as it is.
+ * success it overwrites the stored tokens, keeping a refresh or id token that the response omits,
+ * and marks the cookie for renewal. On an error response or an exception it signs the cookie out
+ * and rejects the principal. A missing expiry, refresh token or client setting leaves the
+ * principal as it is.
  */
 using System.Globalization;
 using System.Net.Http.Headers;
@@ -102,10 +103,10 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
                 if (response.IsSuccessStatusCode)
                 {
                     var tokenResponse = await response.Content.ReadFromJsonAsync<TokenResponse>();
-                    // Overwrite tokens with new values
-                    context.Properties.UpdateTokenValue("refresh_token", tokenResponse.RefreshToken);
+                    // Overwrite tokens with new values, keeping a stored token that the response omits
+                    context.Properties.UpdateTokenValue("refresh_token", tokenResponse.RefreshToken ?? refreshToken);
                     context.Properties.UpdateTokenValue("access_token", tokenResponse.AccessToken);
-                    context.Properties.UpdateTokenValue("id_token", tokenResponse.IdentityToken);
+                    context.Properties.UpdateTokenValue("id_token", tokenResponse.IdentityToken ?? context.Properties.GetTokenValue("id_token"));
                     // The new expiry is based on the local clock. For example, expires_in 3600
                     // gives the current UTC time plus one hour. If expires_in is missing, the
                     // struct default of 0 makes the token count as expiring, so the next
