@@ -76,9 +76,9 @@ public static class GarriVelServiceCollectionExtensions
             .ConfigureOptions<MapVirtualRoles>()
             .ConfigureOptions<SetUiPath>()
             .AddAuthentication()
-            .AddCookie("oid-cookie", options =>
+            .AddCookie(GarriVelDefaults.CookieSchemeName, options =>
             {
-                options.Cookie.Name = "oid-login";
+                options.Cookie.Name = GarriVelDefaults.CookieName;
                 // Runs each time the cookie is issued, so every sign-in resynchronises the user; a
                 // principal without a ClaimsIdentity is skipped.
                 options.Events.OnSignedIn = async ctx =>
@@ -89,13 +89,13 @@ public static class GarriVelServiceCollectionExtensions
                     }
                 };
             })
-            .AddOpenIdConnect("oid", "GarriVel", options =>
+            .AddOpenIdConnect(GarriVelDefaults.SchemeName, GarriVelDefaults.DisplayName, options =>
             {
                 // Authorization code flow with PKCE; SaveTokens keeps the returned tokens in the
                 // cookie's authentication properties.
                 options.ResponseType = "code";
-                options.SignInScheme = "oid-cookie";
-                options.SignOutScheme = "oid-cookie";
+                options.SignInScheme = GarriVelDefaults.CookieSchemeName;
+                options.SignOutScheme = GarriVelDefaults.CookieSchemeName;
                 options.CallbackPath = "/signin-oid";
                 options.RemoteSignOutPath = "/signout-remote-oid";
                 options.SignedOutCallbackPath = "/signout-oid";
@@ -113,14 +113,14 @@ public static class GarriVelServiceCollectionExtensions
                 options.MapInboundClaims = false;
                 // Copies "role" from the userinfo JSON; when it is an array, each string becomes
                 // its own role claim.
-                options.ClaimActions.Add(new JsonKeyClaimAction("role", ClaimValueTypes.String, "role"));
+                options.ClaimActions.Add(new JsonKeyClaimAction(GarriVelDefaults.RoleClaimType, ClaimValueTypes.String, "role"));
                 // NameClaimType and RoleClaimType make Identity.Name and IsInRole read these
                 // claims; expiry may be off by up to one minute.
                 options.TokenValidationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
                 {
-                    AuthenticationType = "oid",
-                    NameClaimType = "preferred_username",
-                    RoleClaimType = "role",
+                    AuthenticationType = GarriVelDefaults.AuthenticationType,
+                    NameClaimType = GarriVelDefaults.NameClaimType,
+                    RoleClaimType = GarriVelDefaults.RoleClaimType,
                     ValidateAudience = true,
                     ValidateIssuer = true,
                     ValidateLifetime = true,
@@ -166,16 +166,16 @@ public static class GarriVelServiceCollectionExtensions
 
         // Named clients, resolved by name through IHttpClientFactory, each with the standard
         // retry, circuit-breaker and timeout pipeline.
-        services.AddHttpClient("oid-client").AddStandardResilienceHandler();
-        services.AddHttpClient("oid-token-client").AddStandardResilienceHandler();
-        services.AddHttpClient("oid-usermgmt-client").AddStandardResilienceHandler();
+        services.AddHttpClient(GarriVelDefaults.ClientName).AddStandardResilienceHandler();
+        services.AddHttpClient(GarriVelDefaults.TokenClientName).AddStandardResilienceHandler();
+        services.AddHttpClient(GarriVelDefaults.UserManagementClientName).AddStandardResilienceHandler();
 
         if (useAsDefault)
         {
             // Makes "oid" the scheme for every authenticate and challenge call.
             services.Configure<AuthenticationOptions>(options =>
             {
-                options.DefaultScheme = "oid";
+                options.DefaultScheme = GarriVelDefaults.SchemeName;
             });
         }
         else

@@ -23,7 +23,7 @@ internal class ConfigureAuth :
 
     public void PostConfigure(string? name, CookieAuthenticationOptions options)
     {
-        if (name != "oid-cookie")
+        if (name != GarriVelDefaults.CookieSchemeName)
         {
             return;
         }
@@ -34,7 +34,7 @@ internal class ConfigureAuth :
 
     public void PostConfigure(string? name, OpenIdConnectOptions options)
     {
-        if (name != "oid")
+        if (name != GarriVelDefaults.SchemeName)
         {
             return;
         }

@@ -30,13 +30,13 @@ internal class GarriVelUISignInManager : UISignInManager
     {
         // The current identity's AuthenticationType equals "oid" when the user was signed in
         // through the external service. A missing context or identity gives false.
-        var isGarriVel = _httpContextAccessor.HttpContext?.User.Identity?.AuthenticationType == "oid";
+        var isGarriVel = _httpContextAccessor.HttpContext?.User.Identity?.AuthenticationType == GarriVelDefaults.AuthenticationType;
         if (_innerUISignInManager is NoOpUISignInManager || isGarriVel)
         {
             // The local cookie is cleared first. The OpenID Connect sign-out that follows sends
             // the browser on to the identity service.
-            await _httpContextAccessor.HttpContext!.SignOutAsync("oid-cookie");
-            await _httpContextAccessor.HttpContext!.SignOutAsync("oid");
+            await _httpContextAccessor.HttpContext!.SignOutAsync(GarriVelDefaults.CookieSchemeName);
+            await _httpContextAccessor.HttpContext!.SignOutAsync(GarriVelDefaults.SchemeName);
         }
         else
         {

@@ -15,7 +15,7 @@ internal class IdentityHealthCheck(IOptionsMonitor<OpenIdConnectOptions> oidOpti
     {
         try
         {
-            var options = oidOptionsMonitor.Get("oid");
+            var options = oidOptionsMonitor.Get(GarriVelDefaults.SchemeName);
             using var response = await options.Backchannel.GetAsync(options.MetadataAddress, cancellationToken);
             response.EnsureSuccessStatusCode();
             return HealthCheckResult.Healthy();

@@ -38,7 +38,7 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
     {
         // Only the cookie scheme that holds the external tokens gets this handler, and other
         // cookie schemes are left untouched.
-        if (name != "oid-cookie") return;
+        if (name != GarriVelDefaults.CookieSchemeName) return;
         options.Events.OnValidatePrincipal = async context =>
         {
             var expiresTimestamp = context.Properties.GetTokenValue("expires_at");
@@ -71,7 +71,7 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
             var oidOptionsMonitor = context.HttpContext.RequestServices.GetRequiredService<IOptionsMonitor<OpenIdConnectOptions>>();
             // These are the named options of the "oid" OpenID Connect scheme, read per request
             // from the request's services.
-            var options = oidOptionsMonitor.Get("oid");
+            var options = oidOptionsMonitor.Get(GarriVelDefaults.SchemeName);
             if (options.ClientId == null || options.ClientSecret == null || options.ConfigurationManager == null)
             {
                 _logger.LogWarning("GarriVel is not configured correctly.");
@@ -87,7 +87,7 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
                     ["scope"] = string.Join(' ', GarriVelDefaults.Scopes)
                 });
 
-            var httpClient = _httpClientFactory.CreateClient("oid-token-client");
+            var httpClient = _httpClientFactory.CreateClient(GarriVelDefaults.TokenClientName);
             // The client comes from the factory, so setting its default Authorization header only
             // affects this request's client.
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
@@ -130,7 +130,7 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
                     }
                     // Signing out removes the cookie, and rejecting the principal makes this
                     // request unauthenticated.
-                    await context.HttpContext.SignOutAsync("oid-cookie");
+                    await context.HttpContext.SignOutAsync(GarriVelDefaults.CookieSchemeName);
                     context.RejectPrincipal();
                     return;
                 }
@@ -140,7 +140,7 @@ internal class RenewTokens : IPostConfigureOptions<CookieAuthenticationOptions>
                 // Network failures, JSON errors and metadata failures all end here, with the same
                 // sign-out and rejection as an error response.
                 _logger.LogError(ex, "Exception occurred while trying to renew tokens using refresh token.");
-                await context.HttpContext.SignOutAsync("oid-cookie");
+                await context.HttpContext.SignOutAsync(GarriVelDefaults.CookieSchemeName);
                 context.RejectPrincipal();
                 return;
             }

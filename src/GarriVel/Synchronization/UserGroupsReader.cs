@@ -104,7 +104,7 @@ internal sealed class UserGroupsReader(IHttpClientFactory httpClientFactory)
     {
         // Uses the named "oid-client" registration, so whatever handlers and settings it is
         // configured with apply here.
-        var client = httpClientFactory.CreateClient("oid-client");
+        var client = httpClientFactory.CreateClient(GarriVelDefaults.ClientName);
         // The relative endpoint is resolved against the base address by the usual URI rules, so a
         // base path without a trailing slash loses its last segment.
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(baseAddress, relativeUri));

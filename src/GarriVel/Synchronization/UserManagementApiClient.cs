@@ -196,7 +196,7 @@ internal sealed class UserManagementApiClient(
     /// </summary>
     private async Task<string> GetAccessTokenAsync() =>
         await (httpContextAccessor.HttpContext ?? throw new InvalidOperationException("No active HTTP context."))
-            .GetTokenAsync("oid", OpenIdConnectParameterNames.AccessToken)
+            .GetTokenAsync(GarriVelDefaults.SchemeName, OpenIdConnectParameterNames.AccessToken)
         ?? throw new InvalidOperationException("Access token is not available.");
 
     /// <summary>
@@ -206,11 +206,9 @@ internal sealed class UserManagementApiClient(
     private static InstancePermissionsUrl GetPermissionsUrl(string accessToken) =>
         InstancePermissionsUrl.Parse(ParseInstancePermissionsUrl(accessToken));
 
-    private static string ParseInstancePermissionsUrl(string accessToken)
-    {
-        var value = ReadInstancePermissionsClaim(accessToken);
-        return value ?? throw new InvalidOperationException("Access token is missing the 'instance_permissions' claim.");
-    }
+    private static string ParseInstancePermissionsUrl(string accessToken) =>
+        ReadInstancePermissionsClaim(accessToken)
+        ?? throw new InvalidOperationException("Access token is missing the 'instance_permissions' claim.");
 
     /// <summary>
     /// The access token's instance_permissions claim, or null when it has none.
@@ -220,7 +218,7 @@ internal sealed class UserManagementApiClient(
         // ReadToken only decodes the compact token here to read a claim; the first
         // instance_permissions claim is used.
         var token = (JwtSecurityToken)JwtHandler.ReadToken(accessToken);
-        return token.Claims.FirstOrDefault(c => c.Type == "instance_permissions")?.Value;
+        return token.Claims.FirstOrDefault(c => c.Type == GarriVelDefaults.InstancePermissionsClaimType)?.Value;
     }
 
     /// <summary>
@@ -242,7 +240,7 @@ internal sealed class UserManagementApiClient(
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(Uri uri, string accessToken)
     {
-        var client = httpClientFactory.CreateClient("oid-usermgmt-client");
+        var client = httpClientFactory.CreateClient(GarriVelDefaults.UserManagementClientName);
         using var request = new HttpRequestMessage(HttpMethod.Get, uri);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         return await client.SendAsync(request);

@@ -8,5 +8,5 @@ namespace EPiServer.GarriVel.Synchronization;
 internal static class UserSyncClaimsPrincipalExtensions
 {
     public static bool IsUserSyncAdmin(this ClaimsPrincipal principal)
-        => principal.HasClaim("epi:usersync_admin", bool.TrueString.ToLowerInvariant());
+        => principal.HasClaim(GarriVelDefaults.UserSyncAdminClaimType, GarriVelDefaults.UserSyncAdminClaimValue);
 }
