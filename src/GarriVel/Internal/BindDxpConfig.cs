@@ -4,6 +4,7 @@
  * current value, and a null result becomes an empty string. An empty instance id leaves sync
  * unavailable.
  */
+using EPiServer.CloudPlatform;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 
@@ -20,8 +21,8 @@ internal class BindDxpConfig : IPostConfigureOptions<GarriVelOptions>
 
     public void PostConfigure(string name, GarriVelOptions options)
     {
-        options.InstanceId = _configuration.GetValue("TurnstileEnvironmentInstanceId", options.InstanceId) ?? "";
-        options.ClientId = _configuration.GetValue("TurnstileOktaClientId", options.ClientId) ?? "";
-        options.ClientSecret = _configuration.GetValue("TurnstileOktaClientSecret", options.ClientSecret) ?? "";
+        options.InstanceId = _configuration.GetValue(DxpEnvironmentKeys.CmsInstanceId, options.InstanceId) ?? "";
+        options.ClientId = _configuration.GetValue(DxpEnvironmentKeys.OktaClientId, options.ClientId) ?? "";
+        options.ClientSecret = _configuration.GetValue(DxpEnvironmentKeys.OktaClientSecret, options.ClientSecret) ?? "";
     }
 }

@@ -21,7 +21,7 @@ using Microsoft.Extensions.Options;
 namespace EPiServer.GarriVel.Synchronization;
 
 [ApiController]
-[Route("api/episerver/garrivel/user-sync")]
+[Route(UserSyncRoutes.Base)]
 [Authorize(Policy = "episerver:cmsadmin")]
 [ResponseCache(NoStore = true, Duration = -1, Location = ResponseCacheLocation.None)]
 internal class UserSyncController(

@@ -12,8 +12,5 @@ internal static class UserSyncRoutes
     internal const string Base        = $"{ApiBase}/garrivel/user-sync";
     internal const string Sync        = $"{Base}/sync";
     internal const string Data        = $"{Base}/data";
-    /// <summary>
-    /// Spelled out from ApiBase, but equal to Base plus "/permissions".
-    /// </summary>
-    internal const string Permissions = $"{ApiBase}/garrivel/user-sync/permissions";
+    internal const string Permissions = $"{Base}/permissions";
 }

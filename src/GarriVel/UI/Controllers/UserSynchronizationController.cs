@@ -26,8 +26,8 @@ sealed class UserSynchronizationController(IOptions<GarriVelOptions> garriVelOpt
 
         // PathBase keeps the API reachable when the site runs under a sub-path: with PathBase
         // "/cms" the URL is "/cms/api/episerver/garrivel/user-sync".
-        var viewModel = new UserSyncViewModel { ApiBaseUrl = $"{Request.PathBase}/api/episerver/garrivel/user-sync" };
+        var viewModel = new UserSyncViewModel { ApiBaseUrl = $"{Request.PathBase}/{UserSyncRoutes.Base}" };
 
-        return View($"/UI/Views/UserSynchronization/Index.cshtml", viewModel);
+        return View("/UI/Views/UserSynchronization/Index.cshtml", viewModel);
     }
 }
