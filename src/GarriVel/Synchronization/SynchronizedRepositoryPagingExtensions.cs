@@ -21,13 +21,13 @@ static class SynchronizedRepositoryPagingExtensions
 
         while (true)
         {
-            var r = await repository.ListAsync(
+            var page = await repository.ListAsync(
                 new ListSynchronizedUsersOptions { PageIndex = pageIndex, PageSize = PageSize });
-            users.AddRange(r.PagedResult);
+            users.AddRange(page.PagedResult);
 
             // With 25000 users, pages 0, 1 and 2 add 10000, 10000 and 5000, ending at 25000; an
             // empty page also ends the loop if the total is never reached.
-            if (users.Count >= r.TotalCount || r.PagedResult.Any() is false)
+            if (users.Count >= page.TotalCount || page.PagedResult.Any() is false)
             {
                 return users;
             }
@@ -44,12 +44,12 @@ static class SynchronizedRepositoryPagingExtensions
 
         while (true)
         {
-            var r = await repository.ListAsync(
+            var page = await repository.ListAsync(
                 new ListSynchronizedRolesOptions { PageIndex = pageIndex, PageSize = PageSize });
-            roles.AddRange(r.PagedResult);
+            roles.AddRange(page.PagedResult);
 
             // This uses the same stop rule as for users.
-            if (roles.Count >= r.TotalCount || r.PagedResult.Any() is false)
+            if (roles.Count >= page.TotalCount || page.PagedResult.Any() is false)
             {
                 return roles;
             }

@@ -108,11 +108,11 @@ internal sealed class UserManagementApiClient(
 
             // Only permissions for the configured instance count; groups with none are left out of
             // the result entirely rather than mapped to an empty array.
-            InstancePermission[] inst = (group.InstancePermissions ?? [])
+            InstancePermission[] instancePermissions = (group.InstancePermissions ?? [])
                 .Where(permission => string.Equals(permission.InstanceId, instanceId, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
 
-            if (inst.Length == 0)
+            if (instancePermissions.Length == 0)
             {
                 continue;
             }
@@ -120,7 +120,7 @@ internal sealed class UserManagementApiClient(
             // Role names are merged across matching permissions and deduplicated ignoring case,
             // keeping the first spelling: roles Editor and editor plus Admin give Editor and
             // Admin.
-            rolesByGroup[group.Id] = inst
+            rolesByGroup[group.Id] = instancePermissions
                 .SelectMany(permission => permission.Roles ?? [])
                 .Select(role => role.Name)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
